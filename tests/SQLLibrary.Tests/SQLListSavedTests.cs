@@ -1,5 +1,4 @@
 using System;
-using System.IO;
 using System.IO.IsolatedStorage;
 using Xunit;
 
@@ -9,33 +8,24 @@ namespace RalreVan.SQLLibrary.Tests
     public class SQLListSavedTests : IDisposable
     {
         private const string STORE_FILE = "SQLIndexer_SavedConnections.xml";
+        private const string USER_FILE = "SQLIndexer_SavedConnections.user.xml";
         private readonly IsolatedStorageFile store = IsolatedStorageFile.GetUserStoreForDomain();
-        private readonly byte[] userFile;
 
         public SQLListSavedTests()
         {
-            if (store.FileExists(STORE_FILE))
+            if (store.FileExists(STORE_FILE) && !store.FileExists(USER_FILE))
             {
-                using (IsolatedStorageFileStream stream = store.OpenFile(STORE_FILE, FileMode.Open))
-                using (MemoryStream copy = new MemoryStream())
-                {
-                    stream.CopyTo(copy);
-                    userFile = copy.ToArray();
-                }
-                store.DeleteFile(STORE_FILE);
+                store.MoveFile(STORE_FILE, USER_FILE);
             }
+            store.DeleteFile(STORE_FILE);
         }
 
         public void Dispose()
         {
-            if (userFile != null)
+            store.DeleteFile(STORE_FILE);
+            if (store.FileExists(USER_FILE))
             {
-                using (IsolatedStorageFileStream stream = store.OpenFile(STORE_FILE, FileMode.Create))
-                {
-                    stream.Write(userFile, 0, userFile.Length);
-                }
-            } else if (store.FileExists(STORE_FILE)) {
-                store.DeleteFile(STORE_FILE);
+                store.MoveFile(USER_FILE, STORE_FILE);
             }
         }
 
