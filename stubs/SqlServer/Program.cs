@@ -199,8 +199,9 @@ namespace RalreVan.SQLLibrary.Stubs
             {
                 Result(w, "s", new[] { "database_name" }, Databases().Select(d => new object[] { d }).ToList());
             } else if (atLeast.Success) {
+                double least = double.Parse(atLeast.Groups[1].Value, CultureInfo.InvariantCulture);
                 Result(w, "iisfs", new[] { "object_id", "index_id", "name", "Avg_Fragmentation_In_Percent", "tableName" },
-                    indexes.Where(i => i[5].Equals(database) && (double)i[3] >= double.Parse(atLeast.Groups[1].Value, CultureInfo.InvariantCulture))
+                    indexes.Where(i => i[5].Equals(database) && (double)i[3] >= least)
                         .OrderByDescending(i => i[3]).ToList());
             } else if (alter.Success) {
                 string name = alter.Groups[1].Value.Replace("]]", "]");
