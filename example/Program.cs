@@ -3,7 +3,7 @@ using System.Collections.Generic;
 
 namespace RalreVan.SQLLibrary.Example
 {
-    // Arguments: instance user password database threshold, e.g. localhost,14330 sa secret Sales 0
+    // Arguments: instance user password database threshold
     public class Program
     {
         public static void Main(string[] args)

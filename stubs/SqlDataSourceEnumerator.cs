@@ -1,6 +1,5 @@
-// Stand-in for System.Data.Sql.SqlDataSourceEnumerator, which System.Data.SqlClient lacks on .NET and
-// other packages throw for off Windows. The real SQL Server Resolution Protocol search: 0x02 by UDP to
-// port 1434 of 255.255.255.255, or of the address SQLBROWSER_ADDRESS names, and a row an instance.
+// Stand-in for System.Data.Sql.SqlDataSourceEnumerator, which System.Data.SqlClient lacks on .NET: the SQL
+// Server Resolution Protocol's 0x02 to UDP 1434 of 255.255.255.255 or SQLBROWSER_ADDRESS, a row an instance.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -27,7 +26,7 @@ namespace System.Data.Sql
                 {
                     while (true)
                     {
-                        // 0x05, a 2-byte little-endian length, then key;value; pairs, each instance ending in ;;
+                        // 0x05, a 2-byte length, then key;value; pairs, ;; after each instance
                         byte[] reply = udp.Receive(ref from);
                         string text = reply[0] == 0x05 ? Encoding.ASCII.GetString(reply, 3, reply.Length - 3) : "";
                         foreach (string server in text.Split(";;", StringSplitOptions.RemoveEmptyEntries))
@@ -38,7 +37,8 @@ namespace System.Data.Sql
                             {
                                 if (table.Columns.Contains(parts[i]))
                                 {
-                                    row[parts[i]] = parts[i + 1];
+                                    // MSSQLSERVER, the default instance, is left blank.
+                                    row[parts[i]] = parts[i] == "InstanceName" && parts[i + 1] == "MSSQLSERVER" ? "" : parts[i + 1];
                                 }
                             }
                         }

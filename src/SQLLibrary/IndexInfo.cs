@@ -4,6 +4,7 @@ namespace RalreVan.SQLLibrary
     {
         public int ObjectId { get; set; }
         public string TableName { get; private set; }
+        public string SchemaName { get; set; }
         public int IndexId { get; set; }
         public string Name { get; set; }
         public decimal AvgFragPct { get; set; }

@@ -29,7 +29,9 @@ namespace RalreVan.SQLLibrary
         [XmlIgnore]
         private const string TABLE_NAME = "tableName";
         [XmlIgnore]
-        private const string SQL_INDICES = @"SELECT A.object_id, A.index_id, B.[name], Avg_Fragmentation_In_Percent, C.[name] as tableName 
+        private const string SCHEMA_NAME = "schemaName";
+        [XmlIgnore]
+        private const string SQL_INDICES = @"SELECT A.object_id, A.index_id, B.[name], Avg_Fragmentation_In_Percent, C.[name] as tableName, SCHEMA_NAME(C.schema_id) as schemaName 
                                         FROM sys.dm_db_index_physical_stats (db_id(), NULL,NULL, NULL, NULL) AS A 
                                         JOIN sys.indexes B WITH(NOLOCK) ON A.Object_id = B.Object_id 
                                             AND A.Index_id = B.Index_id 
@@ -38,14 +40,29 @@ namespace RalreVan.SQLLibrary
                                         AND B.[name] IS NOT NULL
                                         order by Avg_Fragmentation_In_Percent desc";
         [XmlIgnore]
-        private const string SQL_REORGANISE = "ALTER INDEX [{0}] ON [{1}] REORGANIZE";
+        private const string SQL_REORGANISE = "ALTER INDEX [{0}] ON [{2}].[{1}] REORGANIZE";
         [XmlIgnore]
-        private const string SQL_REBUILD = "ALTER INDEX [{0}] ON [{1}] REBUILD";
+        private const string SQL_REBUILD = "ALTER INDEX [{0}] ON [{2}].[{1}] REBUILD";
 
         [XmlIgnore]
         private SqlConnectionStringBuilder sqlConnBuilder;
-        [XmlAttribute(DataType = "string")]
+        [XmlIgnore]
         public string ConnectionString { get; set; }
+        // Saved without the password.
+        [XmlAttribute("ConnectionString", DataType = "string")]
+        public string SavedConnectionString
+        {
+            get
+            {
+                SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(ConnectionString);
+                builder.Remove("Password");
+                return builder.ConnectionString;
+            }
+            set
+            {
+                ConnectionString = value;
+            }
+        }
 
         public static List<string> GetSqlInstances()
         {
@@ -54,7 +71,7 @@ namespace RalreVan.SQLLibrary
             DataTable table = instance.GetDataSources();
             foreach (DataRow row in table.Rows)
             {
-                instances.Add(row[SERVER_NAME] + @"\" + row[INSTANCE_NAME]);
+                instances.Add(row[SERVER_NAME] + (String.IsNullOrEmpty(row[INSTANCE_NAME].ToString()) ? "" : @"\" + row[INSTANCE_NAME]));
             }
             return instances;
         }
@@ -186,7 +203,8 @@ namespace RalreVan.SQLLibrary
                     int indexId = rdr.GetInt32(rdr.GetOrdinal(INDEX_ID));
                     int objectId = rdr.GetInt32(rdr.GetOrdinal(OBJECT_ID));
                     double avgFragPct = rdr.GetDouble(rdr.GetOrdinal(AVG_FRAG));
-                    list.Add(new IndexInfo(objectId, tableName, indexId, name, (decimal)avgFragPct));
+                    string schemaName = rdr.GetString(rdr.GetOrdinal(SCHEMA_NAME));
+                    list.Add(new IndexInfo(objectId, tableName, indexId, name, (decimal)avgFragPct) { SchemaName = schemaName });
                 }
             }
             return list;
@@ -195,7 +213,7 @@ namespace RalreVan.SQLLibrary
         public void ReorganiseIndex(IndexInfo indexInfo)
         {
             SqlConnectionStringBuilder connBuilder = new SqlConnectionStringBuilder(ConnectionString);
-            string sql = String.Format(SQL_REORGANISE, EscapeIdentifier(indexInfo.Name), EscapeIdentifier(indexInfo.TableName));
+            string sql = String.Format(SQL_REORGANISE, EscapeIdentifier(indexInfo.Name), EscapeIdentifier(indexInfo.TableName), EscapeIdentifier(indexInfo.SchemaName));
             using (SqlConnection conn = new SqlConnection(ConnectionString))
             {
                 conn.Open();
@@ -208,7 +226,7 @@ namespace RalreVan.SQLLibrary
         public void ReBuildIndex(IndexInfo indexInfo)
         {
             SqlConnectionStringBuilder connBuilder = new SqlConnectionStringBuilder(ConnectionString);
-            string sql = String.Format(SQL_REBUILD, EscapeIdentifier(indexInfo.Name), EscapeIdentifier(indexInfo.TableName));
+            string sql = String.Format(SQL_REBUILD, EscapeIdentifier(indexInfo.Name), EscapeIdentifier(indexInfo.TableName), EscapeIdentifier(indexInfo.SchemaName));
             using (SqlConnection conn = new SqlConnection(ConnectionString))
             {
                 conn.Open();

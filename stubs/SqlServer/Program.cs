@@ -1,5 +1,5 @@
-// Stand-in for SQL Server and its SQL Browser, for this library's tests and example: TDS 7.4 on loopback
-// TCP, the browser on UDP 1434, for the statements SQLList sends, every answer computed from a data file.
+// Stand-in for SQL Server and its SQL Browser (TDS 7.4, UDP 1434) on loopback: SQLList's statements,
+// every answer computed from a data file.
 using System;
 using System.Collections.Generic;
 using System.Globalization;
@@ -16,10 +16,11 @@ namespace RalreVan.SQLLibrary.Stubs
     public class SqlServer
     {
         private static readonly byte[] COLLATION = { 0x09, 0x04, 0xD0, 0x00, 0x34 };
-        private static readonly Regex ALTER_INDEX = new Regex(@"^ALTER INDEX \[((?:[^\]]|\]\])*)\] ON \[((?:[^\]]|\]\])*)\] (REORGANIZE|REBUILD)$");
+        private static readonly Regex ALTER_INDEX = new Regex(@"^ALTER INDEX \[((?:[^\]]|\]\])*)\] ON (?:\[((?:[^\]]|\]\])*)\]\.)?\[((?:[^\]]|\]\])*)\] (REORGANIZE|REBUILD)$");
         private static readonly Regex AT_LEAST = new Regex(@"sys\.dm_db_index_physical_stats.*>= (-?[0-9.]+)", RegexOptions.Singleline);
 
-        // An index a row: object_id, index_id, name, fragmentation, table, database.
+        private static SqlServer[] servers = new SqlServer[0];
+        // An index a row: object_id, index_id, name, fragmentation, table, schema, database.
         private readonly List<object[]> indexes = new List<object[]>();
         private readonly string instance, user, password;
 
@@ -27,42 +28,35 @@ namespace RalreVan.SQLLibrary.Stubs
 
         public static void Main(string[] args)
         {
-            Dictionary<string, string> a = new Dictionary<string, string> { { "--port", "1433" } };
-            for (int i = 0; i + 1 < args.Length; i += 2)
-            {
-                a[args[i]] = args[i + 1];
-            }
-            SqlServer server = Start(a["--data"], int.Parse(a["--port"]), a["--instance"], a["--user"], a["--password"]);
-            Console.WriteLine("Port " + server.Port);
+            new SqlServer(args[0], int.Parse(args[1]), args[2], args[3], args[4]);
             Thread.Sleep(Timeout.Infinite);
         }
 
         // Port 0 takes a free port.
-        public static SqlServer Start(string dataFile, int port, string instance, string user, string password)
-        {
-            return new SqlServer(dataFile, port, instance, user, password);
-        }
-
-        private SqlServer(string dataFile, int port, string instance, string user, string password)
+        public SqlServer(string dataFile, int port, string instance, string user, string password)
         {
             this.instance = instance;
             this.user = user;
             this.password = password;
             foreach (string[] f in File.ReadAllLines(dataFile).Select(l => l.Split((char[])null, StringSplitOptions.RemoveEmptyEntries)))
             {
-                if (f.Length == 4 && !f[0].StartsWith("#"))
+                if (f.Length == 5)
                 {
-                    object[] table = indexes.LastOrDefault(i => i[5].Equals(f[0]) && i[4].Equals(f[1]));
+                    object[] table = indexes.LastOrDefault(i => i[6].Equals(f[0]) && i[5].Equals(f[1]) && i[4].Equals(f[2]));
                     indexes.Add(new object[] { table != null ? table[0] : indexes.Count(i => i[1].Equals(1)) + 1, table != null ? (int)table[1] + 1 : 1,
-                        f[2], double.Parse(f[3], CultureInfo.InvariantCulture), f[1], f[0] });
+                        f[3], double.Parse(f[4], CultureInfo.InvariantCulture), f[2], f[1], f[0] });
                 }
             }
             TcpListener listener = new TcpListener(IPAddress.Loopback, port);
             listener.Start();
             Port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            Socket browser = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
-            browser.Bind(new IPEndPoint(IPAddress.IPv6Any, 1434));
-            Run(() => Browse(browser));
+            if (servers.Length == 0)
+            {
+                Socket browser = new Socket(AddressFamily.InterNetworkV6, SocketType.Dgram, ProtocolType.Udp) { DualMode = true };
+                browser.Bind(new IPEndPoint(IPAddress.IPv6Any, 1434));
+                Run(() => Browse(browser));
+            }
+            servers = servers.Append(this).ToArray();
             Run(() =>
             {
                 while (true)
@@ -80,11 +74,11 @@ namespace RalreVan.SQLLibrary.Stubs
 
         private List<string> Databases()
         {
-            return new[] { "master" }.Concat(indexes.Select(i => (string)i[5])).Distinct().ToList();
+            return new[] { "master" }.Concat(indexes.Select(i => (string)i[6])).Distinct().ToList();
         }
 
-        // 0x02 asks for every instance, 0x04 and a name for one; only loopback is answered.
-        private void Browse(Socket browser)
+        // 0x02 asks for every instance of this process, 0x04 and a name for one; only loopback is answered.
+        private static void Browse(Socket browser)
         {
             byte[] request = new byte[1024];
             while (true)
@@ -93,10 +87,10 @@ namespace RalreVan.SQLLibrary.Stubs
                 int length = browser.ReceiveFrom(request, ref from);
                 IPAddress address = ((IPEndPoint)from).Address;
                 string name = Encoding.ASCII.GetString(request, 1, length - 1).TrimEnd('\0');
-                if (IPAddress.IsLoopback(address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address)
-                    && (request[0] == 0x02 || request[0] == 0x04 && name.Equals(instance, StringComparison.OrdinalIgnoreCase)))
+                byte[] text = Encoding.ASCII.GetBytes(String.Concat(servers.Where(s => request[0] == 0x02 || request[0] == 0x04 && name.Equals(s.instance, StringComparison.OrdinalIgnoreCase))
+                    .Select(s => String.Format("ServerName;localhost;InstanceName;{0};IsClustered;No;Version;15.0.2000.5;tcp;{1};;", s.instance, s.Port))));
+                if (IPAddress.IsLoopback(address.IsIPv4MappedToIPv6 ? address.MapToIPv4() : address) && text.Length > 0)
                 {
-                    byte[] text = Encoding.ASCII.GetBytes(String.Format("ServerName;localhost;InstanceName;{0};IsClustered;No;Version;15.0.2000.5;tcp;{1};;", instance, Port));
                     browser.SendTo(new byte[] { 0x05, (byte)text.Length, (byte)(text.Length >> 8) }.Concat(text).ToArray(), from);
                 }
             }
@@ -162,7 +156,7 @@ namespace RalreVan.SQLLibrary.Stubs
                 Error(w, 18456, 14, String.Format("Login failed for user '{0}'.", name));
                 return null;
             } else if (database == null) {
-                Error(w, 4060, 11, String.Format("Cannot open database \"{0}\" requested by the login. The login failed.", wanted));
+                Error(w, 4060, 11, String.Format("Cannot open database \"{0}\".", wanted));
                 return null;
             }
             Token(w, 0xE3, b => { b.Write((byte)1); Name(b, database); Name(b, "master"); });
@@ -200,13 +194,14 @@ namespace RalreVan.SQLLibrary.Stubs
                 Result(w, "s", new[] { "database_name" }, Databases().Select(d => new object[] { d }).ToList());
             } else if (atLeast.Success) {
                 double least = double.Parse(atLeast.Groups[1].Value, CultureInfo.InvariantCulture);
-                Result(w, "iisfs", new[] { "object_id", "index_id", "name", "Avg_Fragmentation_In_Percent", "tableName" },
-                    indexes.Where(i => i[5].Equals(database) && (double)i[3] >= least)
+                Result(w, "iisfss", new[] { "object_id", "index_id", "name", "Avg_Fragmentation_In_Percent", "tableName", "schemaName" },
+                    indexes.Where(i => i[6].Equals(database) && (double)i[3] >= least)
                         .OrderByDescending(i => i[3]).ToList());
             } else if (alter.Success) {
                 string name = alter.Groups[1].Value.Replace("]]", "]");
-                string table = alter.Groups[2].Value.Replace("]]", "]");
-                object[] index = indexes.FirstOrDefault(i => i[5].Equals(database) && i[4].Equals(table) && i[2].Equals(name));
+                string schema = alter.Groups[2].Success ? alter.Groups[2].Value.Replace("]]", "]") : "dbo";
+                string table = alter.Groups[3].Value.Replace("]]", "]");
+                object[] index = indexes.FirstOrDefault(i => i[6].Equals(database) && i[5].Equals(schema) && i[4].Equals(table) && i[2].Equals(name));
                 if (index != null)
                 {
                     index[3] = 0.0;
@@ -215,7 +210,7 @@ namespace RalreVan.SQLLibrary.Stubs
                     Error(w, 2727, 16, String.Format("Cannot find index '{0}' on table '{1}'.", name, table));
                 }
             } else {
-                Error(w, 50000, 16, "The SQL Server stand-in does not know this statement: " + sql);
+                Error(w, 50000, 16, "Unknown statement: " + sql);
             }
         }
 

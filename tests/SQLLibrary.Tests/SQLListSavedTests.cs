@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RalreVan.SQLLibrary.Tests
 {
-    // Each test starts with no saved connections; the user's own file is put back afterwards.
+    // Each test starts with no saved connections; the user's own are put back after.
     public class SQLListSavedTests : IDisposable
     {
         private const string STORE_FILE = "SQLIndexer_SavedConnections.xml";
@@ -31,7 +31,7 @@ namespace RalreVan.SQLLibrary.Tests
 
         private static SQLList Connection(string database, string user)
         {
-            return new SQLList { ConnectionString = String.Format("Data Source=srv\\INST;Initial Catalog={0};User ID={1}", database, user) };
+            return new SQLList { ConnectionString = String.Format("Data Source=srv\\INST;Initial Catalog={0};User ID={1};Password=pw", database, user) };
         }
 
         [Fact]
@@ -43,7 +43,7 @@ namespace RalreVan.SQLLibrary.Tests
 
             SQLListSaved loaded = SQLListSaved.Deserailize();
             Assert.Equal(2, loaded.ListSaved.Count);
-            Assert.Equal(Connection("Sales", "second").ConnectionString, loaded.ListSaved[0].ConnectionString);
+            Assert.Equal("Data Source=srv\\INST;Initial Catalog=Sales;User ID=second", loaded.ListSaved[0].ConnectionString);
             Assert.Equal("srv\\INST - Stock", loaded.ListSaved[1].DisplaySQLConn);
         }
 

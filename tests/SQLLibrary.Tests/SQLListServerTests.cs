@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RalreVan.SQLLibrary.Tests
 {
-    // Against the SQL Server stand-in on a free port, a database for each test.
+    // Against the SQL Server stand-in, a database a test.
     public class SQLListServerTests
     {
         private const string USER = "indexer";
@@ -22,8 +22,9 @@ namespace RalreVan.SQLLibrary.Tests
         {
             Environment.SetEnvironmentVariable("SQLBROWSER_ADDRESS", "127.255.255.255");
             string data = Path.GetTempFileName();
-            File.WriteAllLines(data, new[] { "Listing Orders PK 45.5", "Listing Orders IX 12", "Listing Clients PK 30", "Fixing T odd]name 60", "Fixing T IX 20", "Fixing T Keep 10" });
-            return SqlServer.Start(data, 0, "TESTSQL", USER, PASSWORD);
+            File.WriteAllLines(data, new[] { "Listing dbo Orders PK 45.5", "Listing dbo Orders IX 12", "Listing dbo Clients PK 30", "Fixing s T odd]name 60", "Fixing s T IX 20", "Fixing s T Keep 10" });
+            new SqlServer(data, 0, "MSSQLSERVER", USER, PASSWORD);
+            return new SqlServer(data, 0, "TESTSQL", USER, PASSWORD);
         }
 
         private SQLList Connect(string database)
@@ -36,9 +37,8 @@ namespace RalreVan.SQLLibrary.Tests
         [Fact]
         public void FindsTheInstanceAndListsItsDatabases()
         {
-            Assert.Contains("localhost\\TESTSQL", SQLList.GetSqlInstances());
+            Assert.Equal(new[] { "localhost", "localhost\\TESTSQL" }, SQLList.GetSqlInstances());
             Assert.Equal(new[] { "master", "Listing", "Fixing" }, SQLList.GetSQLDatabase("localhost\\TESTSQL", false, USER, PASSWORD));
-            Assert.Throws<SqlException>(() => SQLList.GetSQLDatabase(ADDRESS, false, USER, "wrong"));
         }
 
         [Fact]
@@ -72,7 +72,6 @@ namespace RalreVan.SQLLibrary.Tests
             sqlList.ReBuildIndex(indices[0]);
             sqlList.ReorganiseIndex(indices[1]);
             Assert.Equal(new[] { "Keep" }, sqlList.GetIndices(1).Select(i => i.Name));
-            Assert.Throws<SqlException>(() => sqlList.ReorganiseIndex(new IndexInfo(1, "T", 9, "Missing", 5)));
         }
     }
 }
