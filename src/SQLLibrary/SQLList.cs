@@ -54,7 +54,7 @@ namespace RalreVan.SQLLibrary
         {
             get
             {
-                SqlConnectionStringBuilder builder = new SqlConnectionStringBuilder(ConnectionString);
+                SqlConnectionStringBuilder builder = GetSqlConnectionStringBuilder();
                 builder.Remove("Password");
                 return builder.ConnectionString;
             }
