@@ -212,7 +212,6 @@ namespace RalreVan.SQLLibrary
 
         public void ReorganiseIndex(IndexInfo indexInfo)
         {
-            SqlConnectionStringBuilder connBuilder = new SqlConnectionStringBuilder(ConnectionString);
             string sql = String.Format(SQL_REORGANISE, EscapeIdentifier(indexInfo.Name), EscapeIdentifier(indexInfo.TableName), EscapeIdentifier(indexInfo.SchemaName));
             using (SqlConnection conn = new SqlConnection(ConnectionString))
             {
@@ -225,7 +224,6 @@ namespace RalreVan.SQLLibrary
 
         public void ReBuildIndex(IndexInfo indexInfo)
         {
-            SqlConnectionStringBuilder connBuilder = new SqlConnectionStringBuilder(ConnectionString);
             string sql = String.Format(SQL_REBUILD, EscapeIdentifier(indexInfo.Name), EscapeIdentifier(indexInfo.TableName), EscapeIdentifier(indexInfo.SchemaName));
             using (SqlConnection conn = new SqlConnection(ConnectionString))
             {
