@@ -4,7 +4,7 @@ using Xunit;
 
 namespace RalreVan.SQLLibrary.Tests
 {
-    // Each test starts with no saved connections; the user's own are put back after.
+    // Each test starts with no saved connections; the user's own file is put back afterwards.
     public class SQLListSavedTests : IDisposable
     {
         private const string STORE_FILE = "SQLIndexer_SavedConnections.xml";

@@ -8,7 +8,7 @@ using Xunit;
 
 namespace RalreVan.SQLLibrary.Tests
 {
-    // Against the SQL Server stand-in, a database a test.
+    // Against the SQL Server stand-in, a database for each test.
     public class SQLListServerTests
     {
         private const string USER = "indexer";
